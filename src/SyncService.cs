@@ -33,7 +33,7 @@ namespace SmartPay360
         private readonly object      logLock       = new object();
         private static readonly TimeSpan MaxRun = TimeSpan.FromHours(23);
 
-        public static string PowerShellExe = null;   // tests only; normally Windows PowerShell
+        public static string PowerShellExe = Environment.GetEnvironmentVariable("SMARTPAY360_POWERSHELL");   // set by tests; null: Windows PowerShell
         public static int    StartDelayMs  = StartDelaySeconds * 1000;
 
         public SyncService()
@@ -205,7 +205,7 @@ namespace SmartPay360
                 string json = File.ReadAllText(Path.Combine(dir, "agent.config.json"));
                 // This is a regex and not a JSON parser, so only a plain non-negative integer
                 // matches. Quoted or fractional values fall back to the default.
-                Match m = Regex.Match(json, "\"interval_minutes\"\\s*:\\s*(\\d+)");
+                Match m = Regex.Match(json, "\"interval_minutes\"\\s*:\\s*(\\d+)\\s*[,}]");
                 if (m.Success)
                 {
                     // int.Parse throws on digit strings too large for an int, and the catch then
